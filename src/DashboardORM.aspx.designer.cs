@@ -1,0 +1,7 @@
+namespace ORMWeb
+{
+    public partial class DashboardORM
+    {
+        protected global::DevExpress.DashboardWeb.ASPxDashboard Dash;
+    }
+}

@@ -316,7 +316,7 @@ namespace ORMWeb
 
                                                                 // Si el parámetro está más bien en blanco se interpreta que no
                                                                 // existe y se sigue conectando a la BD de datos que está en el campo BASEDATOS.
-                                                                if (ParametroBDAlterna != string.Empty && ParametroBDAlterna != Session["LastDatabase"].ToString().ToUpper())
+                                                                if (ParametroBDAlterna != string.Empty && ParametroBDAlterna != Session["loginDataBase"].ToString().ToUpper())
                                                                 {
                                                                     // Reemplazo el 'Data Source' en la cadena de conexión de datos:
                                                                     ConnectionStringDatos = getConnectionDatos(ParametroBDAlterna);
@@ -663,7 +663,7 @@ namespace ORMWeb
                                 // Si el parámetro está más bien en blanco se interpreta que no
                                 // existe y se sigue conectando a la BD de datos que está en el campo BASEDATOS.
                                 if (ParametroBDAlterna != string.Empty && 
-                                    ParametroBDAlterna != Session["LastDatabase"].ToString().ToUpper())
+                                    ParametroBDAlterna != Session["loginDataBase"].ToString().ToUpper())
                                 {
                                     // Reemplazo el 'Data Source' en la cadena de conexión de datos:
                                     ConnectionStringDatos = getConnectionDatos(ParametroBDAlterna);
@@ -1857,7 +1857,7 @@ namespace ORMWeb
 
         private string getConnectionDatos(string BDAlterna)
         {
-            OracleConnectionStringBuilder connDatos = new OracleConnectionStringBuilder(Session["ConnectionString"].ToString());
+            OracleConnectionStringBuilder connDatos = new OracleConnectionStringBuilder(ConnectionString);
             connDatos["Data Source"] = BDAlterna;
             return connDatos.ConnectionString;
         }

@@ -188,8 +188,6 @@ namespace ORMWeb
                         XML_Dashboard = string.Empty;
                     }
 
-                    Session["XML_Dashboard"] = XML_Dashboard;
-
                     Label lblCaption = Master.FindControl("lblCaption") as Label;
                     lblCaption.Text = NombreDashboard;
                     lblCaption.ToolTip = "Tablero de Control - Id: " + idDashboard;
@@ -211,6 +209,8 @@ namespace ORMWeb
                 NombreDashboard = string.Empty;
                 XML_Dashboard = string.Empty;
             }
+
+            Session["XML_Dashboard"] = XML_Dashboard;
         }
 
         public string base64Encode(string data)//encode with Base64 

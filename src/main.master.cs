@@ -562,8 +562,8 @@ namespace ORMWeb
         {
             string kSelDocs;
             string sCond = string.Empty;
-            // Always true, so type 2 users take the unfiltered branch below.
-            bool viewPublic = true;
+            // Type 2 users take the unfiltered branch below when ANALYSTS_ALLOWED_TO_VIEW_ALL allows it.
+            bool viewPublic = Convert.ToBoolean(Session["ParametroAnalystsAllowedToViewAll"]);
             bool filtraUsuario = false;
 
             trlDocumentos.DataSource = null;
@@ -875,6 +875,7 @@ namespace ORMWeb
             Session["IdDashboard"] = null;
             Session["IdReporte"] = null;
             Session["IdDocumento"] = Session["IdConsulta"];
+            Session["tipoDoc"] = "Q";
             Session["Query"] = null;
             Session["NombreConsulta"] = null;
             Session["Table"] = null;
@@ -887,6 +888,7 @@ namespace ORMWeb
             Session["IdDashboard"] = (sender as LinkButton).ToolTip;
             Session["IdReporte"] = null;
             Session["IdDocumento"] = Session["IdDashboard"];
+            Session["tipoDoc"] = "D";
             Response.Redirect("~/DashboardORM.aspx");
         }
 
@@ -896,6 +898,7 @@ namespace ORMWeb
             Session["IdDashboard"] = null;
             Session["IdReporte"] = (sender as LinkButton).ToolTip;
             Session["IdDocumento"] = Session["IdReporte"];
+            Session["tipoDoc"] = "R";
             Response.Redirect("~/ReportORM.aspx");
         }
 

@@ -111,6 +111,22 @@ namespace ORMWeb.Tests
                 Assert.Contains("Consulta: Error en GetTable [", nav.Html);
                 Assert.Contains("tabla_inexistente", nav.Html);
             }
+            using (Navegador nav = new Navegador())
+            {
+                // The session's own connection no longer opens.
+                nav.Login("ana", "ana123");
+                Navegador.Sql("ALTER ROLE ana PASSWORD 'cambiada'");
+                try
+                {
+                    nav.Postback("ctl00$Consulta1");
+                    Assert.EndsWith("/ConsultaORM.aspx", nav.Url);
+                    Assert.Contains("ShowPopup('Consulta: Error al intentar validar la conexión a Oracle: ", nav.Html);
+                }
+                finally
+                {
+                    Navegador.Sql("ALTER ROLE ana PASSWORD 'ana123'");
+                }
+            }
         }
 
         [Fact]

@@ -169,7 +169,7 @@ namespace ORMWeb.Tests
 
         private static void EsperarSitio()
         {
-            System.Threading.Thread.Sleep(1500);
+            System.Threading.Thread.Sleep(3000);
             using (HttpClient c = new HttpClient())
             {
                 c.Timeout = TimeSpan.FromSeconds(120);

@@ -13,7 +13,7 @@ namespace DevExpress.Web
         // One client class for every control; each control with a ClientInstanceName gets an instance.
         const string SharedScript = @"var dxStub = {
   Control: function (id, call, replace) { this.id = id; this.call = call; this.replace = replace; },
-  done: function (result, ctx) { ctx(result); },
+  done: function (result, ctx) { setTimeout(function () { ctx(result); }, 0); },
   fail: function (message) { if (window.console) { console.error(message); } },
   nodeClick: function (row) {
     var tree = row;

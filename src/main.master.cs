@@ -983,13 +983,20 @@ namespace ORMWeb
         {
             // Parameter "0" keeps the document already stored in IdDocumento, such as the open
             // page's document. Any other value takes the node focused in the visible browser
-            // popup.
+            // popup; a focused layout stands for its document.
             if (e.Parameter != "0" && pcDirectorioORM.Visible)
             {
                 var focused = trlDocumentos.FocusedNode;
                 if (focused != null)
                 {
-                    Session["IdDocumento"] = focused["ID"].ToString();
+                    if (focused["PARENTID"].ToString() == "0")
+                    {
+                        Session["IdDocumento"] = focused["ID"].ToString();
+                    }
+                    else
+                    {
+                        Session["IdDocumento"] = focused["PARENTID"].ToString();
+                    }
                 }
             }
 

@@ -150,5 +150,32 @@ namespace ORMWeb.Tests
                 Navegador.Sql("UPDATE OPT_USUARIO SET FAVORITASWEB = 'Q:1,2;D:5;R:7' WHERE ID_USUARIO = 'ANA'");
             }
         }
+
+        [Fact]
+        public void FavoritoDesdeUnDiseñoEsSuConsulta()
+        {
+            try
+            {
+                using (Navegador nav = new Navegador())
+                {
+                    nav.Login("ana", "ana123");
+                    nav.Postback("ctl00$ListadoConsultas");
+                    // Layout 101 of query 1 (a favourite of ana): the star removes the query, then adds it back.
+                    nav.Callback("ctl00$ASPxCallbackFavorite", "C|1", "ctl00$trlDocumentos$focused", "101");
+                    Assert.Equal("Q:2;D:5;R:7", Navegador.Sql("SELECT FAVORITASWEB FROM OPT_USUARIO WHERE ID_USUARIO = 'ANA'"));
+                    nav.Callback("ctl00$ASPxCallbackFavorite", "C|1", "ctl00$trlDocumentos$focused", "101");
+                    Assert.Equal("Q:2,1;D:5;R:7", Navegador.Sql("SELECT FAVORITASWEB FROM OPT_USUARIO WHERE ID_USUARIO = 'ANA'"));
+                    nav.Get("inicioORM.aspx");
+                    Assert.Matches("id=\"ctl00_Consulta2\"[^>]*>Ventas por cliente<", nav.Html);
+                    nav.Postback("ctl00$Consulta2");
+                    Assert.EndsWith("/ConsultaORM.aspx", nav.Url);
+                    Assert.Contains("Ventas por cliente", nav.Html);
+                }
+            }
+            finally
+            {
+                Navegador.Sql("UPDATE OPT_USUARIO SET FAVORITASWEB = 'Q:1,2;D:5;R:7' WHERE ID_USUARIO = 'ANA'");
+            }
+        }
     }
 }

@@ -1,6 +1,7 @@
 #!/usr/bin/env bash
 # Starts the site on http://127.0.0.1:8090/ : PostgreSQL up, database orm with db/schema.sql,
-# site built, fastcgi-mono-server4 and nginx on loopback (and the sign-in stand-ins on :8091).
+# site built, fastcgi-mono-server4 and nginx on loopback (and the sign-in stand-ins on :8091, the
+# directory stand-in on :10389).
 # With --fresh the database is made anew and loaded with tests/data/seed.sql.
 set -euo pipefail
 cd "$(dirname "$0")/.."
@@ -25,12 +26,15 @@ if [ "$(psql_admin "-c \"SELECT 1 FROM pg_database WHERE datname = 'orm'\"")" !=
 fi
 
 dotnet build src/ORMWeb.csproj -nologo -v quiet
+dotnet build stubs/LdapDirectory/LdapDirectory.csproj -nologo -v quiet
 
 bash scripts/stop.sh
 setsid fastcgi-mono-server4 /applications=/:"$ROOT/src/" /socket=tcp:127.0.0.1:9090 \
     > .run/fastcgi-site.log 2>&1 < /dev/null & echo $! > .run/fastcgi-site.pid
 setsid fastcgi-mono-server4 /applications=/:"$ROOT/stubs/AuthServices/" /socket=tcp:127.0.0.1:9091 \
     > .run/fastcgi-stubs.log 2>&1 < /dev/null & echo $! > .run/fastcgi-stubs.pid
+setsid mono stubs/LdapDirectory/bin/LdapDirectory.exe \
+    > .run/directory.log 2>&1 < /dev/null & echo $! > .run/directory.pid
 setsid nginx -p "$ROOT/" -c conf/nginx.conf > .run/nginx.log 2>&1 < /dev/null & echo $! > .run/nginx.pid.start
 
 for i in $(seq 1 60); do

@@ -64,6 +64,55 @@ namespace ORMWeb.Tests
         }
 
         [Fact]
+        public void LoginContraElDirectorio()
+        {
+            // The directory stand-in (stubs/LdapDirectory) holds luis with the password "directorio1".
+            using (Navegador.Configurar("ORMAuthenticationType", "4", "ORMAuthAplInfo", "orm/nigyu1Mw0us="))
+            using (Navegador nav = new Navegador())
+            {
+                nav.Login("luis", "luis123");
+                Assert.Contains("Usuario y/o Contraseña inválidos", nav.Html);
+                nav.Login("ana", "ana123");
+                Assert.Contains("Usuario y/o Contraseña inválidos", nav.Html);
+                nav.Login("luis", "directorio1");
+                Assert.EndsWith("/inicioORM.aspx", nav.Url);
+                Assert.Contains("Luis Gómez", nav.Html);
+            }
+        }
+
+        [Fact]
+        public void LoginContraElDirectorioConDominio()
+        {
+            // The bind name is user@domain: the directory's domain is orm.local.
+            using (Navegador.Configurar("ORMAuthenticationType", "4", "ORMAuthAplInfo", "orm/nigyu1Mw0us=", "AuthenticationLDAPDomain", "orm.local"))
+            using (Navegador nav = new Navegador())
+            {
+                nav.Login("luis", "otra");
+                Assert.Contains("Usuario y/o Contraseña inválidos", nav.Html);
+                nav.Login("luis", "directorio1");
+                Assert.EndsWith("/inicioORM.aspx", nav.Url);
+                Assert.Contains("Luis Gómez", nav.Html);
+            }
+            using (Navegador.Configurar("ORMAuthenticationType", "4", "ORMAuthAplInfo", "orm/nigyu1Mw0us=", "AuthenticationLDAPDomain", "otro.local"))
+            using (Navegador nav = new Navegador())
+            {
+                nav.Login("luis", "directorio1");
+                Assert.Contains("Usuario y/o Contraseña inválidos", nav.Html);
+            }
+        }
+
+        [Fact]
+        public void DirectorioSinServidorAvisa()
+        {
+            using (Navegador.Configurar("ORMAuthenticationType", "4", "AuthenticationLDAPHost", ""))
+            using (Navegador nav = new Navegador())
+            {
+                nav.Get("default.aspx");
+                Assert.Contains("no se ha indicado la dirección del servidor", nav.Html);
+            }
+        }
+
+        [Fact]
         public void BaseDeDatosAlternaNoImpideElIngreso()
         {
             Navegador.Sql("INSERT INTO OPT_CONFIGURATION (PARAMETER, VALUE) VALUES ('ALTERNATE_BD', '127.0.0.1:5432/orm_datos')");

@@ -6,6 +6,7 @@ namespace ORMWeb
     using System.Data;
     using System.Data.SqlClient;
     using System.Collections;
+    using System.Collections.Generic;
     using System.Web;
     using System.Web.Security;
     using System.Web.UI;
@@ -96,6 +97,15 @@ namespace ORMWeb
             }
         }
 
+        protected void Page_Unload(object sender, EventArgs e)
+        {
+            // La conexión que abrió esta petición se libera al terminarla.
+            if (this.oraConnection != null)
+            {
+                this.oraConnection.Dispose();
+            }
+        }
+
         private void VerificarSesion()
         {
             if (Session["NombreUsuario"] == null)
@@ -157,6 +167,7 @@ namespace ORMWeb
                 catch (OracleException er)
                 {
                     Session["Parametros"] = null; 
+                    command.Dispose();
                     this.lblTitle.Text = "Consulta: Error en CargaParametros";
                     this.lblMessage.Text = er.Message;
                     ClientScript.RegisterStartupScript(this.GetType(), "alert", "ShowPopup('" + this.lblTitle.Text + ": " + this.lblMessage.Text + "');", true);
@@ -263,6 +274,7 @@ namespace ORMWeb
                         string sql = "SELECT TO_CHAR(SYSDATE, 'dd-mm-yyyy') FROM DUAL";
                         OracleCommand cmd = new OracleCommand(sql, oraConnection);
                         object obj = cmd.ExecuteScalar();
+                        cmd.Dispose();
                         return true;
                     }
                     catch (OracleException er)
@@ -364,10 +376,10 @@ namespace ORMWeb
                                         CNXID
                                    FROM OPT_CONSULTA WHERE ID_CONSULTA = :idConsulta";
 
+            OracleCommand command = null;
+
             try
             {
-
-                OracleCommand command;
 
                 command = new OracleCommand(sql, this.oraConnection);
                 command.CommandType = CommandType.Text;
@@ -427,6 +439,7 @@ namespace ORMWeb
             }
             catch (OracleException er)
             {
+                command.Dispose();
                 this.NombreConsulta = string.Empty;
                 query = string.Empty;
                 Session["Query"] = query;
@@ -577,8 +590,20 @@ namespace ORMWeb
                                         string paramName = string.Format(@":{0}\b", row["NOMBRE"].ToString());
                                         string paramValue = row["VALOR"].ToString();
 
+                                        // Cada elemento de la lista ('A','B' o A, B) se liga como parámetro propio
+                                        // (:NOMBRE_0, :NOMBRE_1, ...): el texto del usuario no entra en la consulta.
+                                        List<string> marcadores = new List<string>();
+                                        foreach (Match item in Regex.Matches(paramValue, @"'((?:[^']|'')*)'|[^,\s][^,]*"))
+                                        {
+                                            RecordParameter rItem = new RecordParameter();
+                                            rItem.Nombre = row["NOMBRE"].ToString() + "_" + marcadores.Count;
+                                            rItem.Valor = item.Groups[1].Success ? item.Groups[1].Value.Replace("''", "'") : item.Value.Trim();
+                                            al.Add(rItem);
+                                            marcadores.Add(":" + rItem.Nombre);
+                                        }
+
                                         Regex regex = new Regex(paramName, RegexOptions.IgnoreCase);
-                                        query = regex.Replace(query, paramValue);
+                                        query = regex.Replace(query, string.Join(", ", marcadores));
 
                                     }
                                 }
@@ -649,7 +674,7 @@ namespace ORMWeb
                     break; 
                 case "ExportToXLSX":
                     grid.ExportXlsxToResponse(
-                        $"{Session["NombreConsulta"]}_{DateTime.Now.ToString("yyyyMMdd_hhmm")}",
+                        $"{Session["NombreConsulta"]}_{DateTime.Now.ToString("yyyyMMdd_HHmm")}",
                         new XlsxExportOptionsEx
                         {
                             ExportType = DevExpress.Export.ExportType.WYSIWYG
@@ -658,7 +683,7 @@ namespace ORMWeb
                     break;
                 case "ExportToXLS":
                     grid.ExportXlsToResponse(
-                        $"{Session["NombreConsulta"]}_{DateTime.Now.ToString("yyyyMMdd_hhmm")}",
+                        $"{Session["NombreConsulta"]}_{DateTime.Now.ToString("yyyyMMdd_HHmm")}",
                         new XlsExportOptionsEx
                         {
                             ExportType = DevExpress.Export.ExportType.WYSIWYG
@@ -667,7 +692,7 @@ namespace ORMWeb
                     break;
                 case "ExportToCSV":
                     grid.ExportCsvToResponse(
-                        $"{Session["NombreConsulta"]}_{DateTime.Now.ToString("yyyyMMdd_hhmm")}",
+                        $"{Session["NombreConsulta"]}_{DateTime.Now.ToString("yyyyMMdd_HHmm")}",
                         new CsvExportOptionsEx
                         {
                             ExportType = DevExpress.Export.ExportType.WYSIWYG,
@@ -678,25 +703,25 @@ namespace ORMWeb
                     break;
                 case "ExportToPDF":
                     grid.ExportPdfToResponse(
-                        $"{Session["NombreConsulta"]}_{DateTime.Now.ToString("yyyyMMdd_hhmm")}",
+                        $"{Session["NombreConsulta"]}_{DateTime.Now.ToString("yyyyMMdd_HHmm")}",
                          new PdfExportOptions()
                     );
                     break;
                 case "ExportToDOCX":
                     grid.ExportDocxToResponse(
-                        $"{Session["NombreConsulta"]}_{DateTime.Now.ToString("yyyyMMdd_hhmm")}",
+                        $"{Session["NombreConsulta"]}_{DateTime.Now.ToString("yyyyMMdd_HHmm")}",
                        new DocxExportOptions()
                     );
                     break;
                 case "ExportToRTF":
                     grid.ExportRtfToResponse(
-                        $"{Session["NombreConsulta"]}_{DateTime.Now.ToString("yyyyMMdd_hhmm")}",
+                        $"{Session["NombreConsulta"]}_{DateTime.Now.ToString("yyyyMMdd_HHmm")}",
                         new RtfExportOptions()
                     );
                     break;
                 case "CustomExportToXLS":
                     grid.ExportXlsToResponse(
-                        $"{Session["NombreConsulta"]}_{DateTime.Now.ToString("yyyyMMdd_hhmm")}",
+                        $"{Session["NombreConsulta"]}_{DateTime.Now.ToString("yyyyMMdd_HHmm")}",
                         new XlsExportOptionsEx
                         {
                             ExportType = DevExpress.Export.ExportType.DataAware
@@ -705,7 +730,7 @@ namespace ORMWeb
                     break;
                 case "CustomExportToXLSX":
                     grid.ExportXlsxToResponse(
-                        $"{Session["NombreConsulta"]}_{DateTime.Now.ToString("yyyyMMdd_hhmm")}",
+                        $"{Session["NombreConsulta"]}_{DateTime.Now.ToString("yyyyMMdd_HHmm")}",
                         new XlsxExportOptionsEx
                         {
                             ExportType = DevExpress.Export.ExportType.DataAware

@@ -32,8 +32,8 @@ namespace ORMWeb
         {
             if (!Page.IsPostBack)
             {
-                DashboardConfigurator.PassCredentials = true;
-                Dash.AllowExecutingCustomSql = true;
+                DashboardConfigurator.PassCredentials = false;
+                Dash.AllowExecutingCustomSql = false;
 
                 VerificarSesion();
 
@@ -42,6 +42,15 @@ namespace ORMWeb
                     ParametroAutoRecoverSession = Session["ParametroAutoRecoverSession"].ToString();
                     CargarDashboard(Session["IdDashboard"].ToString());
                 }
+            }
+        }
+
+        protected void Page_Unload(object sender, EventArgs e)
+        {
+            // La conexión que abrió esta petición se libera al terminarla.
+            if (oraConnection != null)
+            {
+                oraConnection.Dispose();
             }
         }
 
@@ -86,6 +95,7 @@ namespace ORMWeb
                     string strSQL = "SELECT TO_CHAR(SYSDATE, 'dd-mm-yyyy') FROM DUAL";
                     OracleCommand oraCommand = new OracleCommand(strSQL, oraConnection);
                     object strFecha = oraCommand.ExecuteScalar();
+                    oraCommand.Dispose();
 
                     return true;
                 }
@@ -157,14 +167,17 @@ namespace ORMWeb
             if (!IsConnectionOpen(ref oraConnection))
             {
                 XML_Dashboard = string.Empty;
+                Session["XML_Dashboard"] = XML_Dashboard;
+                return;
             }
 
             string ConsultaSQL = "SELECT NOMBRE, \r\n" +
                                  "        CONSULTA\r\n" +
                                  "   FROM OPT_CONSULTA WHERE ID_CONSULTA = :idDashboard";
+            OracleCommand oraCommand = null;
             try
             {
-                OracleCommand oraCommand = new OracleCommand(ConsultaSQL, oraConnection);
+                oraCommand = new OracleCommand(ConsultaSQL, oraConnection);
                 oraCommand.Parameters.Add(new OracleParameter("idDashboard", idDashboard));
                 OracleDataReader reader = oraCommand.ExecuteReader();
 
@@ -204,10 +217,12 @@ namespace ORMWeb
                 reader.Dispose();
                 reader = null;
             }
-            catch (OracleException)
+            catch (OracleException er)
             {
+                oraCommand.Dispose();
                 NombreDashboard = string.Empty;
                 XML_Dashboard = string.Empty;
+                ((main)Master).ErrorMessage = "Tablero de Control: Error en getDatosDashboard [" + er.Message + "]";
             }
 
             Session["XML_Dashboard"] = XML_Dashboard;
@@ -230,7 +245,7 @@ namespace ORMWeb
 
         protected void Dash_DashboardLoading(object sender, DashboardLoadingWebEventArgs e)
         {
-            if (Session["XML_Dashboard"].ToString() != string.Empty)
+            if (Convert.ToString(Session["XML_Dashboard"]) != string.Empty)
             {
                 byte[] data = System.Convert.FromBase64String(base64Encode(Session["XML_Dashboard"].ToString())); //Cuando se carga el Dashboard, Convertirlo de vuelta a xml
                 using (var stream = new MemoryStream(data))

@@ -237,6 +237,7 @@ namespace ORMWeb
                                             LoginResult result = LoginResult.Canceled;
                                             ORM.Clases.clsOracleReader DBReaderORM = new ORM.Clases.clsOracleReader();
                                             loginUserName = authUsername;
+                                            loginDataBase = Session["loginDataBase"].ToString();
 
                                             // 08.7.09.2024: se puede llamar con GTalent.
                                             int i = Session["ORMAuthAplInfo"].ToString().IndexOf('/');
@@ -423,6 +424,15 @@ namespace ORMWeb
             }
         }
 
+        protected void Page_Unload(object sender, EventArgs e)
+        {
+            // La conexión que abrió esta petición se libera al terminarla.
+            if (oraConnection != null)
+            {
+                oraConnection.Dispose();
+            }
+        }
+
         protected void btnLogin_Click(object sender, EventArgs e)
         {
             if (userName == string.Empty || password == string.Empty || Session["loginDataBase"].ToString() == string.Empty)
@@ -483,9 +493,13 @@ namespace ORMWeb
             loginDataBase = Session["loginDataBase"].ToString();
 
 
-            ConnectionString = string.Format(
+            // Usuario y contraseña entran como valores de la cadena de conexión, no como parte de su texto.
+            OracleConnectionStringBuilder cadenaLogin = new OracleConnectionStringBuilder(string.Format(
                 this.appConnStringTemplate,
-                loginDataBase, loginUserName, loginPasswd);
+                loginDataBase, string.Empty, string.Empty));
+            cadenaLogin["User Id"] = loginUserName;
+            cadenaLogin["Password"] = loginPasswd;
+            ConnectionString = cadenaLogin.ConnectionString;
 
             bool CuentaValidada = true;
 
@@ -710,9 +724,10 @@ namespace ORMWeb
                 {
                     NetworkCredential credentials = new NetworkCredential(username, password, domain);
                     var directoryIdentifier = new LdapDirectoryIdentifier(LDAPHost);
-                    var connection = new LdapConnection(directoryIdentifier, credentials);
-                    connection.Bind();
-                    connection.Dispose();
+                    using (var connection = new LdapConnection(directoryIdentifier, credentials))
+                    {
+                        connection.Bind();
+                    }
                     messageServerError = "No error";
                 }
                 catch (LdapException LDAPex)
@@ -730,10 +745,11 @@ namespace ORMWeb
                 try
                 {
                     NetworkCredential credentials = new NetworkCredential(username, password);
-                    LdapConnection connection = new LdapConnection(LDAPHost);
-                    connection.Credential = credentials;
-                    connection.Bind();
-                    connection.Dispose();
+                    using (LdapConnection connection = new LdapConnection(LDAPHost))
+                    {
+                        connection.Credential = credentials;
+                        connection.Bind();
+                    }
                     messageServerError = "No error";
                 }
                 catch (LdapException LDAPex)
@@ -883,6 +899,7 @@ namespace ORMWeb
                     string sql = "SELECT TO_CHAR(SYSDATE, 'dd-mm-yyyy') FROM DUAL";
                     OracleCommand cmd = new OracleCommand(sql, oraConnection);
                     object result = cmd.ExecuteScalar();
+                    cmd.Dispose();
                     return true;
                 }
                 catch (OracleException oreex)
@@ -957,11 +974,13 @@ namespace ORMWeb
             if (!IsConnectionOpen(ref this.oraConnection))
             {
                 this.TipoUsuario = -1;
+                return;
             }
 
+            OracleCommand oraCommand = null;
             try
             {
-                OracleCommand oraCommand = new OracleCommand(SQL, this.oraConnection);
+                oraCommand = new OracleCommand(SQL, this.oraConnection);
                 oraCommand.Parameters.Add(new OracleParameter("usuario", Usuario));
                 OracleDataReader oraReader = oraCommand.ExecuteReader();
                 if (oraReader.Read())
@@ -1035,6 +1054,7 @@ namespace ORMWeb
             }
             catch (OracleException)
             {
+                oraCommand.Dispose();
                 this.TipoUsuario = -1;
                 this.MRUConsultasUsuario = string.Empty;
                 this.AdmonPermisos = "NO";
@@ -1211,6 +1231,10 @@ namespace ORMWeb
             }
             catch (OracleException)
             {
+            }
+            catch
+            {
+                maxdif = 0;
             }
 
             oraCommand.Dispose();
@@ -1517,7 +1541,7 @@ namespace ORMWeb
 
             if (!IsConnectionOpen(ref this.oraConnection))
             {
-                return "N";
+                return "Oracle10";
             }
 
             OracleCommand oraCommand;

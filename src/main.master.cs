@@ -251,6 +251,15 @@ namespace ORMWeb
 
         }
 
+        protected void Page_Unload(object sender, EventArgs e)
+        {
+            // The connection opened during this request is released when it ends.
+            if (oraConnection != null)
+            {
+                oraConnection.Dispose();
+            }
+        }
+
         /// <summary>
         /// Fills the LinkButtons named descripDoc plus 1 to 20, for example Consulta1 to
         /// Consulta20. Favourites beyond the twentieth are not shown. Slots left unused are hidden
@@ -315,6 +324,7 @@ namespace ORMWeb
                     string consulta = "SELECT TO_CHAR(SYSDATE, 'dd-mm-yyyy') FROM DUAL";
                     OracleCommand cmdSel = new OracleCommand(consulta, oraConnection);
                     object retObj = cmdSel.ExecuteScalar();
+                    cmdSel.Dispose();
                     return true;
                 }
                 catch (OracleException exp)
@@ -521,8 +531,8 @@ namespace ORMWeb
 
         /// <summary>
         /// Returns the folder path as a backslash-separated string built from the top-level folders
-        /// whose parent is 0, for example "\Ventas\Mensual". A database error returns an error
-        /// message instead of a path.
+        /// whose parent is 0, for example "\Ventas\Mensual". A folder not reachable from one of them
+        /// has an empty path. A database error returns an error message instead of a path.
         /// </summary>
         private string getRutaDirectorio(string pDirectorio)
         {
@@ -539,9 +549,8 @@ namespace ORMWeb
             try
             {
                 // ExecuteScalar returns null when the id is not reachable from a top-level folder,
-                // and ToString then throws a NullReferenceException, which this catch does not
-                // handle.
-                ruta = cmd.ExecuteScalar().ToString();
+                // which gives an empty path.
+                ruta = Convert.ToString(cmd.ExecuteScalar());
             }
             catch (OracleException)
             {
@@ -914,6 +923,7 @@ namespace ORMWeb
             cmdSel.Parameters.Add("pFavoritas", listFav);
             cmdSel.Parameters.Add("pUsuario", Session["loginUserName"].ToString().ToUpper());
             int isOk = cmdSel.ExecuteNonQuery();
+            cmdSel.Dispose();
             Session["FavoritasWeb"] = listFav;
         }
 

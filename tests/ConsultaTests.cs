@@ -81,11 +81,20 @@ namespace ORMWeb.Tests
                 Assert.DoesNotContain("Dulces Río", nav.Html);
                 Assert.Contains("Filas: 2", nav.Html);
 
-                // The parameters' callback keeps an edited value; the grid's callback runs again.
+                // The parameters' callback keeps an edited value; the grid's callback runs again,
+                // and the page and the master close their connections.
                 nav.Callback(Params, "C|", Params + "$r0$VALOR", "200");
+                long sesiones = Navegador.Sesiones("ana");
                 string grid = nav.Callback(Grid, "C|");
                 Assert.Contains("Papelería Mar", grid);
                 Assert.DoesNotContain("Abarrotes Luna", grid);
+                Assert.True(Navegador.Sesiones("ana", sesiones) <= sesiones);
+
+                // Each item of the list is a value, with or without quotes.
+                Ejecutar(nav, Params + "$r0$VALOR", "0", Params + "$r1$VALOR", "Norte, Sur");
+                Assert.Contains("Ferretería Sol", nav.Html);
+                Assert.Contains("Dulces Río", nav.Html);
+                Assert.DoesNotContain("Papelería Mar", nav.Html);
             }
         }
 

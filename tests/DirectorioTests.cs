@@ -71,6 +71,22 @@ namespace ORMWeb.Tests
                 nav.Postback("ctl00$btnAceptar", "", "ctl00$btnAceptar", "Aceptar", "ctl00$trlDocumentos$focused", "7");
                 Assert.EndsWith("/ReportORM.aspx", nav.Url);
             }
+            // A folder that no top-level folder leads to (its parent was deleted) has no path.
+            Navegador.Sql("INSERT INTO OPT_DIRECTORIO (ID_DIRECTORIO, NOMBRE, ID_DIR_PADRE) VALUES (4, 'Archivo', 99)");
+            try
+            {
+                using (Navegador nav = new Navegador())
+                {
+                    nav.Login("ana", "ana123");
+                    nav.Postback("ctl00$ListadoConsultas");
+                    Assert.Contains(">Archivo<", nav.Html);
+                    Assert.Equal("", nav.Callback("ctl00$trlDirectorio", "D|4"));
+                }
+            }
+            finally
+            {
+                Navegador.Sql("DELETE FROM OPT_DIRECTORIO WHERE ID_DIRECTORIO = 4");
+            }
         }
 
         [Fact]

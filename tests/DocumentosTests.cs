@@ -22,6 +22,11 @@ namespace ORMWeb.Tests
                 Assert.Matches("id=\"ctl00_lblCaption\"[^>]*>Tablero de ventas<", nav.Html);
                 Assert.Contains(">Ventas por región<", nav.Html);
                 Assert.Contains(">Tendencia mensual<", nav.Html);
+                // The page and the master close their connections at the end of each request.
+                long sesiones = Navegador.Sesiones("ana");
+                nav.Get("DashboardORM.aspx");
+                nav.Get("DashboardORM.aspx");
+                Assert.True(Navegador.Sesiones("ana", sesiones) <= sesiones);
 
                 // An empty CONSULTA leaves the dashboard empty, not the previous one.
                 Abrir(nav, "ListadoTableros", "6");
@@ -54,6 +59,23 @@ namespace ORMWeb.Tests
             finally
             {
                 Navegador.Sql("DELETE FROM OPT_CONSULTA WHERE ID_CONSULTA = 50");
+            }
+            using (Navegador nav = new Navegador())
+            {
+                // The session's own connection no longer opens: no dashboard, and no failure.
+                nav.Login("ana", "ana123");
+                Navegador.Sql("ALTER ROLE ana PASSWORD 'cambiada'");
+                try
+                {
+                    nav.Postback("ctl00$Tablero1");
+                    Assert.Equal(System.Net.HttpStatusCode.OK, nav.Respuesta.StatusCode);
+                    Assert.EndsWith("/DashboardORM.aspx", nav.Url);
+                    Assert.DoesNotContain("Tendencia mensual", nav.Html);
+                }
+                finally
+                {
+                    Navegador.Sql("ALTER ROLE ana PASSWORD 'ana123'");
+                }
             }
         }
 

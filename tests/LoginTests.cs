@@ -11,11 +11,28 @@ namespace ORMWeb.Tests
         {
             using (Navegador nav = new Navegador())
             {
+                long sesiones = Navegador.Sesiones("ana");
                 nav.Login("ana", "ana123");
                 Assert.EndsWith("/inicioORM.aspx", nav.Url);
                 Assert.Contains("Ana López", nav.Html);
                 Assert.Contains(DateTime.Now.Year.ToString(), nav.Html);
                 Assert.Contains("Debe seleccionar un documento para abrir", nav.Html);
+                // The login page and the master close the connections they opened.
+                Assert.True(Navegador.Sesiones("ana", sesiones) <= sesiones);
+            }
+            // A password with a semicolon is a value of the connection string, not part of its text.
+            Navegador.Sql("ALTER ROLE ana PASSWORD 'ana;123'");
+            try
+            {
+                using (Navegador nav = new Navegador())
+                {
+                    nav.Login("ana", "ana;123");
+                    Assert.EndsWith("/inicioORM.aspx", nav.Url);
+                }
+            }
+            finally
+            {
+                Navegador.Sql("ALTER ROLE ana PASSWORD 'ana123'");
             }
         }
 

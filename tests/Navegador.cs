@@ -21,6 +21,7 @@ namespace ORMWeb.Tests
         public const string Sitio = "http://127.0.0.1:8090/";
         public const string BaseDatos = "Host=127.0.0.1;Port=5432;Database=orm;Username=orm;Password=orm;Pooling=false";
 
+        private readonly CookieContainer cookies;
         private readonly HttpClient cliente;
         private string fuente;
         /// <summary>The page's text with HTML entities decoded.</summary>
@@ -28,9 +29,19 @@ namespace ORMWeb.Tests
         public string Url { get; private set; }
         public HttpResponseMessage Respuesta { get; private set; }
 
-        public Navegador()
+        public Navegador() : this(new CookieContainer())
         {
-            cliente = new HttpClient(new HttpClientHandler { CookieContainer = new CookieContainer() });
+        }
+
+        /// <summary>Another tab of the same browser: it shares the cookies, and so the session.</summary>
+        public Navegador(Navegador otra) : this(otra.cookies)
+        {
+        }
+
+        private Navegador(CookieContainer cookies)
+        {
+            this.cookies = cookies;
+            cliente = new HttpClient(new HttpClientHandler { CookieContainer = cookies });
             cliente.Timeout = TimeSpan.FromSeconds(120);
         }
 
@@ -128,6 +139,25 @@ namespace ORMWeb.Tests
                     return cmd.ExecuteScalar();
                 }
             }
+        }
+
+        /// <summary>
+        /// The role's database sessions, once they are at most the given count or two seconds have passed
+        /// (a session closed by the site ends a moment later).
+        /// </summary>
+        public static long Sesiones(string usuario, long maximo = long.MaxValue)
+        {
+            long sesiones = 0;
+            for (int i = 0; i < 20; i++)
+            {
+                sesiones = (long)Sql("SELECT count(*) FROM pg_stat_activity WHERE usename = @p0", usuario);
+                if (sesiones <= maximo)
+                {
+                    break;
+                }
+                System.Threading.Thread.Sleep(100);
+            }
+            return sesiones;
         }
 
         /// <summary>

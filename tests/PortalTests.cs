@@ -37,6 +37,17 @@ namespace ORMWeb.Tests
                 Assert.EndsWith("/inicioORM.aspx", nav.Url);
             }
             using (Navegador.Configurar("ORMAuthAplInfo", AplInfo))
+            using (Navegador nav = new Navegador())
+            using (Navegador portal = new Navegador(nav))
+            {
+                // The login form open in another tab still logs in after an entry from the portal.
+                nav.Get("default.aspx");
+                portal.Get("default.aspx?authCnxId=" + Token("ana;1;GIRO;" + Vigente()));
+                Assert.EndsWith("/ConsultaORM.aspx", portal.Url);
+                nav.Postback("btnLogin", "", "txtUsuario", "ana", "txtClave", "ana123");
+                Assert.EndsWith("/inicioORM.aspx", nav.Url);
+            }
+            using (Navegador.Configurar("ORMAuthAplInfo", AplInfo))
             {
                 string[] rechazados =
                 {

@@ -75,6 +75,8 @@ namespace GeneralReader
         /// </summary>
         public void ExecuteQuery(string query)
         {
+            // La conexión se cierra también cuando la consulta falla.
+            using (connection)
             using (DbCommand command = connection.CreateCommand())
             {
                 command.CommandText = query;

@@ -9,7 +9,7 @@ namespace Oracle.ManagedDataAccess.Client
     /// <summary>An Oracle-style connection that opens an Npgsql connection to host:port/database as role (user id, lower-cased).</summary>
     public sealed class OracleConnection : DbConnection
     {
-        // Sessions left idle this long are ended by the server: the site never closes some connections.
+        // Sessions left idle this long are ended by the server, should a connection be left open.
         private const int IdleSessionTimeoutMs = 60000;
         private string connectionString = string.Empty;
         private NpgsqlConnection inner;
